@@ -83,8 +83,13 @@ namespace BellaBex
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             EnsureWebView2Loader();
-            Application.Run(new MainForm());
+            RunMainForm();
         }
+
+        // Mono loads MainForm's field types (WebView2) when it compiles the method that creates it:
+        // that method must not be Main, which runs before the resolver of embedded libraries is attached.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void RunMainForm() { Application.Run(new MainForm()); }
 
         static bool IsInstalledLocation()
         {
