@@ -75,11 +75,12 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 string label = PlainText(m.Groups[3].Value).Trim();
                 string attrs = m.Groups[2].Value;
-                Match target = m.Groups[1].Value.ToLowerInvariant() == "a" ? Href.Match(attrs) : Message.Match(attrs);
+                bool link = m.Groups[1].Value.ToLowerInvariant() == "a";
+                Match target = link ? Href.Match(attrs) : Message.Match(attrs);
                 if (!target.Success)
                     continue;
                 string value = WebUtility.HtmlDecode(target.Groups[1].Value);
-                if (m.Groups[1].Value.ToLowerInvariant() == "a")
+                if (link)
                 {
                     Uri baseUri, uri;
                     if (!Uri.TryCreate(source, UriKind.Absolute, out baseUri) || !Uri.TryCreate(baseUri, value, out uri))
