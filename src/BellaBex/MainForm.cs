@@ -179,7 +179,7 @@ namespace BellaBex
                 // Offline: serve bundled or cached copies for page requests.
                 c.AddWebResourceRequestedFilter(SitePrefix + "/*", CoreWebView2WebResourceContext.All);
                 c.WebResourceRequested += OnResourceRequested;
-                c.NavigationCompleted += (s, a) => { UpdateButtons(); string src = ""; try { src = _web.CoreWebView2.Source; } catch {} if (a.IsSuccess) { SetOfflineState(IsOffline()); SavePage(src); return; } string fb = null; string k = KeyForUrl(src); if (k != null) fb = ReadBundled(k) ?? ReadCache(src); if (fb == null) fb = ReadCache(src); if (fb == null) fb = ReadBundled("index"); if (fb != null) { try { _web.CoreWebView2.NavigateToString(fb); } catch { ShowOfflineFallback(); } } else ShowOfflineFallback(); SetOfflineState(IsOffline()); };
+                c.NavigationCompleted += (s, a) => { UpdateButtons(); string src = ""; try { src = _web.CoreWebView2.Source; } catch {} if (a.IsSuccess) { SetOfflineState(IsOffline()); SavePage(src); return; } if (a.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled || a.HttpStatusCode != 0) { SetOfflineState(IsOffline()); return; } string fb = null; string k = KeyForUrl(src); if (k != null) fb = ReadBundled(k) ?? ReadCache(src); if (fb == null) fb = ReadCache(src); if (fb == null) fb = ReadBundled("index"); if (fb != null) { try { _web.CoreWebView2.NavigateToString(fb); } catch { ShowOfflineFallback(); } } else ShowOfflineFallback(); SetOfflineState(IsOffline()); };
                 c.SourceChanged += (s, a) => { UpdateButtons(); ShowHost(); };
                 c.DocumentTitleChanged += (s, a) => ApplyTitle();
                 c.WebMessageReceived += (s, a) =>

@@ -15,6 +15,8 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2WebResourceContext { All, Document }
 
+    public enum CoreWebView2WebErrorStatus { Unknown = 0, OperationCanceled = 14 }
+
     public class CoreWebView2Environment
     {
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
@@ -54,6 +56,8 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
+        public int HttpStatusCode { get; internal set; } // 0 when no HTTP response came
     }
 
     public class CoreWebView2SourceChangedEventArgs : EventArgs { }
@@ -83,6 +87,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly List<Regex> _filters = new List<Regex>(); // every context named takes in documents
         private readonly List<string[]> _history = new List<string[]>(); // { uri, html }
         private int _index = -1;
+        private int _navigations; // a load that another navigation overtakes is canceled
         private string _html = "";
 
         internal CoreWebView2(WebView2Control view, CoreWebView2Environment environment)
@@ -120,7 +125,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void NavigateToString(string htmlContent)
         {
-            Post(() => Complete(Blank, htmlContent, true));
+            Post(() => Complete(Blank, htmlContent, true, 0));
         }
 
         public void GoBack()
@@ -180,7 +185,7 @@ namespace Microsoft.Web.WebView2.Core
         private void Show(int index)
         {
             string[] e = _history[index];
-            Post(() => Complete(e[0], e[1], false));
+            Post(() => Complete(e[0], e[1], false, 0));
         }
 
         private void Load(string uri, bool addEntry)
@@ -194,32 +199,46 @@ namespace Microsoft.Web.WebView2.Core
                 WebResourceRequested(this, a);
             if (a.Response != null)
             {
-                string html = null;
-                if (a.Response.StatusCode >= 200 && a.Response.StatusCode < 300 && a.Response.Content != null)
+                string html = "";
+                if (a.Response.Content != null)
                     using (StreamReader r = new StreamReader(a.Response.Content, Encoding.UTF8))
                         html = r.ReadToEnd();
-                Complete(uri, html, addEntry);
+                Complete(uri, html, addEntry, a.Response.StatusCode);
                 return;
             }
-            Task.Run(() => Fetch(uri)).ContinueWith(t => Post(() => Complete(uri, t.Result, addEntry)));
+            int navigation = ++_navigations;
+            Task.Run(() => Fetch(uri)).ContinueWith(t => Post(() =>
+            {
+                if (navigation == _navigations)
+                    Complete(uri, t.Result.Value, addEntry, t.Result.Key);
+                else if (NavigationCompleted != null)
+                    NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+            }));
         }
 
-        private static string Fetch(string uri)
+        // { status, page }: the page is null when no answer came.
+        private static KeyValuePair<int, string> Fetch(string uri)
         {
             try
             {
                 using (WebClient c = new WebClient())
                 {
                     c.Encoding = Encoding.UTF8;
-                    return c.DownloadString(uri); // throws on no answer or a status outside 2xx
+                    return new KeyValuePair<int, string>(200, c.DownloadString(uri)); // throws on no answer or a status outside 2xx
                 }
             }
-            catch (Exception) { return null; }
+            catch (WebException e) when (e.Response is HttpWebResponse)
+            {
+                using (StreamReader r = new StreamReader(e.Response.GetResponseStream(), Encoding.UTF8))
+                    return new KeyValuePair<int, string>((int)((HttpWebResponse)e.Response).StatusCode, r.ReadToEnd());
+            }
+            catch (Exception) { return new KeyValuePair<int, string>(0, null); }
         }
 
-        // html is null when the navigation failed.
-        private void Complete(string uri, string html, bool addEntry)
+        // html is null when the navigation failed before an answer; status is the HTTP status, or 0.
+        private void Complete(string uri, string html, bool addEntry, int status)
         {
+            _navigations++;
             Source = uri;
             if (html != null)
             {
@@ -240,7 +259,7 @@ namespace Microsoft.Web.WebView2.Core
             if (html != null && DocumentTitleChanged != null)
                 DocumentTitleChanged(this, null);
             if (NavigationCompleted != null)
-                NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = html != null });
+                NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = html != null && (status == 0 || status / 100 == 2), HttpStatusCode = status });
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
@@ -28,12 +29,14 @@ namespace BellaBex.Tests
             { Home + "faq/", Page("FAQ", "") },
             { Home + "about/", Page("About Elnebex", "") },
             { Home + "short/", "<title>Short</title>" },
+            { Home + "missing/", null }, // the site answers with its error page
         };
         private readonly Dictionary<string, int> _hits = new Dictionary<string, int>();
 
         static MainFormTests()
         {
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
+            WebRequest.DefaultWebProxy = new WebProxy("http://localhost:1"); // the site is down for each page the tests don't answer
         }
 
         [Fact]
@@ -144,6 +147,13 @@ namespace BellaBex.Tests
                     Go(f, () => Core(f).Navigate(Home + "book-isbn/"), "Book ISBN - Elnebex");
                     Assert.Equal("nooguls.com", Field<Label>(f, "_addr").Text);
                     Go(f, () => Core(f).Navigate(Home + "nowhere"), Index);
+                    // An error page from the site stays, and so does the page the user turns to while another still loads.
+                    Go(f, () => Core(f).Navigate(Home + "missing/"), "Not found - Elnebex");
+                    bool canceled = false;
+                    Core(f).NavigationCompleted += (s, e) => canceled |= e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled;
+                    Go(f, () => { Core(f).Navigate("http://localhost:1/"); Core(f).Navigate(Home + "short/"); }, "Short - Elnebex");
+                    Until(() => canceled);
+                    Go(f, () => { }, "Short - Elnebex");
                 }
             });
         }
@@ -226,8 +236,8 @@ namespace BellaBex.Tests
                 string url = e.Request.Uri, page;
                 int n;
                 _hits[url] = _hits.TryGetValue(url, out n) ? n + 1 : 1;
-                bool found = _site.TryGetValue(url, out page);
-                e.Response = c.Environment.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(page ?? "")), found ? 200 : 404, found ? "OK" : "Not Found", "");
+                if (_site.TryGetValue(url, out page))
+                    e.Response = c.Environment.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(page ?? Page("Not found", ""))), page != null ? 200 : 404, page != null ? "OK" : "Not Found", "");
             };
             Go(f, () => { }, "Home - Elnebex");
             return f;
@@ -242,6 +252,9 @@ namespace BellaBex.Tests
         {
             act();
             Until(() => f.Text == title);
+            bool settled = false; // and what the app posted on the way has run
+            f.BeginInvoke((Action)(() => settled = true));
+            Until(() => settled);
             Assert.Equal(title, f.Text);
         }
 
