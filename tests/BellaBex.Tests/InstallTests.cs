@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -47,6 +48,12 @@ namespace BellaBex.Tests
             Run(Exe, "--install-to \"" + dir + "\" --no-launch", home);
             // The site is out of reach in its network namespace, so the window shows the bundled index.
             Assert.True(WindowOpens(Start(Path.Combine(dir, "BellaBex.exe"), "", home), "Elnebex - publish, sell and track your books"));
+            // An embedded library is loaded once, however many assemblies ask for it.
+            MethodInfo resolve = typeof(Program).GetMethod("ResolveEmbeddedAssembly", BindingFlags.NonPublic | BindingFlags.Static);
+            object[] ask = { null, new ResolveEventArgs(typeof(Microsoft.Web.WebView2.WinForms.WebView2).Assembly.FullName) };
+            Assembly first = (Assembly)resolve.Invoke(null, ask);
+            Assert.NotNull(first);
+            Assert.Same(first, resolve.Invoke(null, ask));
         }
 
         // Starts the exe in a network namespace of its own: nothing it asks for leaves this machine.

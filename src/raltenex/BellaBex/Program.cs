@@ -18,21 +18,25 @@ namespace BellaBex
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool SetDllDirectory(string lpPathName);
 
-    // Extra DLLs are embedded inside this exe and loaded on demand from memory.
+    // Extra DLLs are embedded inside this exe and loaded on demand from memory, once each.
+    static readonly Dictionary<string, Assembly> _embedded = new Dictionary<string, Assembly>();
     static Assembly ResolveEmbeddedAssembly(object sender, ResolveEventArgs e)
     {
+        lock (_embedded)
         try
         {
             string name;
             try { name = new AssemblyName(e.Name).Name + ".dll"; }
             catch (Exception) { return null; }
+            Assembly loaded;
+            if (_embedded.TryGetValue(name, out loaded)) return loaded;
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("BellaBex.Lib." + name))
             {
                 if (s == null) return null;
                 using (MemoryStream ms = new MemoryStream())
                 {
                     s.CopyTo(ms);
-                    return Assembly.Load(ms.ToArray());
+                    return _embedded[name] = Assembly.Load(ms.ToArray());
                 }
             }
         }
