@@ -469,10 +469,10 @@ namespace BellaBex
                 Directory.CreateDirectory(tmpDir);
                 string tmpFile = Path.Combine(tmpDir, "MicrosoftEdgeWebview2Setup.exe");
                 File.WriteAllBytes(tmpFile, setup);
-                System.Diagnostics.Process p = System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo(tmpFile, "/silent /install") { UseShellExecute = false });
-                if (p != null)
-                    p.WaitForExit(180000);
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(
+                    new System.Diagnostics.ProcessStartInfo(tmpFile, "/silent /install") { UseShellExecute = false }))
+                    if (p != null)
+                        p.WaitForExit(180000);
                 try { File.Delete(tmpFile); } catch { }
                 CoreWebView2Environment.GetAvailableBrowserVersionString();
                 return true;

@@ -81,7 +81,8 @@ namespace BellaBex
             try
             {
                 using (MemoryStream ms = new MemoryStream(b))
-                    return Image.FromStream(ms);
+                using (Image img = Image.FromStream(ms))
+                    return new Bitmap(img);
             }
             catch { return null; }
         }
