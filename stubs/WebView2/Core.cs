@@ -85,7 +85,7 @@ namespace Microsoft.Web.WebView2.Core
         private const string Blank = "about:blank";
         private readonly WebView2Control _view;
         private readonly List<Regex> _filters = new List<Regex>(); // every context named takes in documents
-        private readonly List<string[]> _history = new List<string[]>(); // { uri, html }
+        private readonly List<string[]> _history = new List<string[]>(); // { uri, html, HTTP status }
         private int _index = -1;
         private int _navigations; // a load that another navigation overtakes is canceled
         private string _html = "";
@@ -185,7 +185,7 @@ namespace Microsoft.Web.WebView2.Core
         private void Show(int index)
         {
             string[] e = _history[index];
-            Post(() => Complete(e[0], e[1], false, 0));
+            Post(() => Complete(e[0], e[1], false, int.Parse(e[2])));
         }
 
         private void Load(string uri, bool addEntry)
@@ -248,7 +248,7 @@ namespace Microsoft.Web.WebView2.Core
                     _history.Add(null);
                     _index++;
                 }
-                _history[_index] = new[] { uri, html };
+                _history[_index] = new[] { uri, html, status.ToString() };
                 _html = html;
                 Match m = Regex.Match(html, "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 DocumentTitle = m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value).Trim() : "";
