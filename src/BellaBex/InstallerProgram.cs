@@ -173,7 +173,7 @@ namespace BellaBex
                         t.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, s, new object[] { dir });
                         t.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, s, new object[] { target + ",0" });
                         t.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, s, new object[] { "Elnebex - publish, sell and track your books" });
-                        t.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, s, (object[])null);
+                        t.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, s, null);
                         Log("shortcut[" + i + "] OK: " + lnkPath + " exists=" + File.Exists(lnkPath));
                     }
                     catch (Exception ie) { Log("shortcut[" + i + "] FAIL: " + ie); }

@@ -313,8 +313,7 @@ namespace BellaBex
                 return;
             try
             {
-                string result = await _web.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML");
-                string json = result;
+                string json = await _web.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML");
                 string html = new JavaScriptSerializer().Deserialize<string>(json);
                 if (string.IsNullOrEmpty(html) || html.Length < 200)
                     return;
