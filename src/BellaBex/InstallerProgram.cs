@@ -72,8 +72,8 @@ namespace BellaBex
             // --no-launch); we copy ourselves, write shortcuts, print any error, exit.
             if (installDir != null)
             {
-                string outInstall = PerformInstall(installDir, !noLaunch);
-                if (outInstall != null) Console.WriteLine(outInstall); // the caller picks this up
+                string err = PerformInstall(installDir, !noLaunch);
+                if (err != null) Console.WriteLine(err); // the caller picks this up
                 return;
             }
 
